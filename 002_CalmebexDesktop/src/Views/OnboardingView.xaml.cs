@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Calmebex.Desktop.Views;
+
+public partial class OnboardingView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML. Behaviour comes from the bound view model.
+    /// </summary>
+    public OnboardingView()
+    {
+        InitializeComponent();
+    }
+}

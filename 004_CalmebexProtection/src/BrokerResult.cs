@@ -1,0 +1,30 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Calmebex.Protection;
+
+/// Operation requested from the broker.
+public enum BrokerAction
+{
+    Enable,
+    Disable,
+    Extend,
+}
+
+/// Exit codes of the broker.
+public enum BrokerExitCode
+{
+    Success = 0,
+    InvalidArguments = 2,
+    PartialFailure = 3,
+    Refused = 4,
+    UnexpectedError = 5,
+    /// Another operation holds the lock.
+    Busy = 6,
+    /// The session lacks administrative rights.
+    NotElevated = 7,
+    /// A resource was locked.
+    Locked = 8,
+    /// Operator cancelled the Windows elevation prompt.
+    ElevationCancelled = 1223,
+}
