@@ -7,9 +7,9 @@ public static class NextSteps
     public static NextStep For(JourneyView journey, EffectiveState effective)
     {
         ArgumentNullException.ThrowIfNull(journey);
-        // An incomplete or unreadable assessment replaces the journey's own step, whatever level
-        // the journey holds.
-        if (effective is EffectiveState.Partial or EffectiveState.Unavailable)
+        // Fully applied protection whose proof is missing or failed replaces the journey's own
+        // step with the test of the block, whatever level the journey holds.
+        if (effective is EffectiveState.AppliedUnverified or EffectiveState.NotBlocking)
         {
             return Calmebex.Core.NextStep.VerifyBlocking;
         }

@@ -45,6 +45,9 @@ public sealed record VerificationResult(
     /// contados "a favor" do resultado da suíte.</summary>
     IReadOnlyList<Browser> NotVerifiable)
 {
+    /// <summary>No proof yet: no browsers, no resolver check, nothing unverifiable.</summary>
+    public static VerificationResult NotConfigured { get; } = new(DateTimeOffset.MinValue, string.Empty, [], null, []);
+
     public IEnumerable<Browser> ConfirmedBrowsers => Browsers.Where(b => b.Confirmed).Select(b => b.Browser);
 
     public IEnumerable<Browser> FailedBrowsers => Browsers.Where(b => b.Failed).Select(b => b.Browser);
