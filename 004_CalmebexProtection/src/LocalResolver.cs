@@ -10,7 +10,7 @@ public static partial class LocalResolver
     private const uint NoWireQuery = 0x00000010;
     private const int FreeRecordList = 1;
 
-    [LibraryImport("dnsapi.dll", EntryPoint = "DnsRecordListFree", ExactSpelling = true)]
+    [LibraryImport("dnsapi.dll", EntryPoint = "DnsRecordListFree")]
     private static partial void DnsRecordListFree(nint list, int freeType);
 
     [LibraryImport("dnsapi.dll", EntryPoint = "DnsQuery_W", StringMarshalling = StringMarshalling.Utf16)]

@@ -90,7 +90,7 @@ public sealed class ProtectionEngine
         var pac = Pac.Build(list.Domains, "127.0.0.1:9");
         var proxySettings = Pac.ProxySettingsJson(pac);
 
-        HostsBlock.RemoveOwn(TextFiles.Read(_layout.HostsPath).Text);
+        HostsBlock.RemoveOwn(TextFiles.Read(_layout.HostsPath).Lines);
 
         // Merge reads the live values before any write, so the originals come from the user's
         // settings. Saving them before the first write leaves a record that Disable can restore
@@ -112,6 +112,7 @@ public sealed class ProtectionEngine
                 ? "Arquivo hosts atualizado."
                 : "Arquivo hosts já estava atualizado.");
 
+            Directory.CreateDirectory(Path.GetDirectoryName(_layout.PacFile)!);
             AtomicFile.Write(_layout.PacFile, new UTF8Encoding(false).GetBytes(pac));
 
             // EnsureKey returns the keys it had to create. They are collected so Disable can

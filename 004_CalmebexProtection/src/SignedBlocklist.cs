@@ -22,7 +22,7 @@ public static class SignedBlocklist
 
     public sealed record Verified(string Version, int Sequence, string Sha256, IReadOnlyList<string> Domains)
     {
-        public Blocklist AsBlocklist() => new(Domains, []);
+        public Blocklist AsBlocklist() => new(Domains, [], 0);
     }
 
     public static Verified Verify(ReadOnlySpan<byte> json)
