@@ -42,7 +42,7 @@ internal static class Program
         BrokerCommand? command = BrokerCommand.Parse(args);
         if (command is null)
         {
-            return Finish(layout, BrokerExitCode.UsageError, null,
+            return Finish(layout, BrokerExitCode.InvalidArguments, null,
                 "Uso: Calmebex.ProtectionBroker enable --user-sid <SID> | disable [--user-sid <SID>] | extend [--user-sid <SID>]");
         }
 
@@ -55,7 +55,7 @@ internal static class Program
             {
                 // This return sits outside the inner try, so the finally that calls ReleaseMutex
                 // never runs for a mutex this process does not own.
-                return Finish(layout, BrokerExitCode.ConcurrentOperation, null,
+                return Finish(layout, BrokerExitCode.Busy, null,
                     "Outra operação de proteção já está em andamento.");
             }
 
@@ -113,7 +113,7 @@ internal static class Program
                         TimeSpan remaining = guard.RemainingBeforeDisable();
                         if (remaining > TimeSpan.Zero)
                         {
-                            return Finish(layout, BrokerExitCode.ActiveCommitmentDisable, null,
+                            return Finish(layout, BrokerExitCode.Locked, null,
                                 "A proteção só pode ser desativada depois do fim da espera: faltam " +
                                 DurationText.Of(remaining) + ". Nada foi alterado.");
                         }
@@ -130,7 +130,7 @@ internal static class Program
             catch (ProtectionRefusedException refusal)
             {
                 // Recusa segura: NADA foi alterado.
-                return Finish(layout, BrokerExitCode.RefusedSafely, null, refusal.Message);
+                return Finish(layout, BrokerExitCode.Refused, null, refusal.Message);
             }
             catch (ProtectionPartialFailureException partial)
             {

@@ -28,3 +28,19 @@ public enum BrokerExitCode
     /// Operator cancelled the Windows elevation prompt.
     ElevationCancelled = 1223,
 }
+
+/// <summary>What the broker wrote to last-result.json when it finished.</summary>
+public sealed record BrokerResult(BrokerExitCode Code, DateTimeOffset FinishedAt, OperationReport? Report, string? Message)
+{
+    private static readonly JsonSerializerOptions Options = new()
+    {
+        WriteIndented = true,
+        Converters = { new JsonStringEnumConverter() },
+    };
+
+    public byte[] Serialize() => JsonSerializer.SerializeToUtf8Bytes(this, Options);
+
+    /// <summary>The result in <paramref name="path"/>, or null when there is none.</summary>
+    public static BrokerResult? Read(string path) =>
+        File.Exists(path) ? JsonSerializer.Deserialize<BrokerResult>(File.ReadAllBytes(path), Options) : null;
+}
