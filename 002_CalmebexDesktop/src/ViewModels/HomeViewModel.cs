@@ -25,23 +25,23 @@ public sealed class HomeViewModel : PageViewModel
         : "Alterar meu nome";
 
     /// <summary>
-    /// Only Active reads as good; every state that needs action shares Attention, and NotConfigured
+    /// Only Confirmed reads as good; every state that needs action shares Attention, and NotApplied
     /// or unreadable states stay neutral.
     /// </summary>
     public Tone StatusTone => Main.Effective switch
     {
-        EffectiveState.Active => Tone.Good,
-        EffectiveState.Degraded or EffectiveState.Unverified or EffectiveState.VerificationFailed => Tone.Attention,
+        EffectiveState.Confirmed => Tone.Good,
+        EffectiveState.Incomplete or EffectiveState.AppliedUnverified or EffectiveState.NotBlocking => Tone.Attention,
         _ => Tone.Neutral,
     };
 
     public string StatusTitle => Main.Effective switch
     {
-        EffectiveState.Active => "Proteção ativa",
-        EffectiveState.Unverified => "Proteção aplicada, falta confirmar",
-        EffectiveState.VerificationFailed => "A proteção não está bloqueando",
-        EffectiveState.Degraded => "A proteção precisa de atenção",
-        EffectiveState.NotConfigured => "Uma barreira a seu favor",
+        EffectiveState.Confirmed => "Proteção ativa",
+        EffectiveState.AppliedUnverified => "Proteção aplicada, falta confirmar",
+        EffectiveState.NotBlocking => "A proteção não está bloqueando",
+        EffectiveState.Incomplete => "A proteção precisa de atenção",
+        EffectiveState.NotApplied => "Uma barreira a seu favor",
         _ => "Não foi possível conferir a proteção",
     };
 
@@ -51,16 +51,16 @@ public sealed class HomeViewModel : PageViewModel
     /// </summary>
     public string StatusBody => Main.Effective switch
     {
-        EffectiveState.Active => ConfirmedBody(),
-        EffectiveState.Unverified =>
+        EffectiveState.Confirmed => ConfirmedBody(),
+        EffectiveState.AppliedUnverified =>
             "As configurações estão no lugar, mas ainda não foi testado se os navegadores estão bloqueando. "
             + "Teste agora: leva até um minuto e nenhum site de apostas é acessado.",
-        EffectiveState.VerificationFailed =>
+        EffectiveState.NotBlocking =>
             "O último teste encontrou navegador ou camada que não bloqueou. Veja os detalhes na tela Proteção e reaplique.",
-        EffectiveState.Degraded =>
+        EffectiveState.Incomplete =>
             $"Algumas camadas estão ausentes ou desatualizadas ({Main.Assessment.MissingLayers.Count}). "
             + "Veja os detalhes na tela Proteção.",
-        EffectiveState.NotConfigured =>
+        EffectiveState.NotApplied =>
             "Ative a proteção local para dificultar o acesso a sites de apostas neste computador.",
         _ => Main.Snapshot?.ReadError ?? "Tente conferir de novo.",
     };
@@ -85,7 +85,7 @@ public sealed class HomeViewModel : PageViewModel
     }
 
     public bool ShowVerifyButton =>
-        Main.Effective is EffectiveState.Unverified or EffectiveState.VerificationFailed or EffectiveState.Active;
+        Main.Effective is EffectiveState.AppliedUnverified or EffectiveState.NotBlocking or EffectiveState.Confirmed;
 
     public string CheckedAt => Main.Snapshot is { } s ? $"Conferido às {s.ReadAt:HH:mm}" : "Conferindo…";
 
@@ -97,7 +97,7 @@ public sealed class HomeViewModel : PageViewModel
             var journey = Main.Journey;
             // No period text unless the journey is active and protection is currently Active, so a
             // lapse hides the counter instead of showing stale days.
-            if (!journey.Active || Main.Effective != EffectiveState.Active) return null;
+            if (!journey.Active || Main.Effective != EffectiveState.Confirmed) return null;
             // Zero completed days reads as the first day in progress; 1 gives the singular
             // "completo", 2 or more the plural.
             return journey.CompletedDays is 0
@@ -111,26 +111,26 @@ public sealed class HomeViewModel : PageViewModel
     // the banner can never tell two different stories (AC-34.2).
     public string NextStepTitle => Main.NextStep switch
     {
-        NextStep.Enable => "Comece por este computador.",
-        NextStep.ReplaceOrReenable => "Complete a sua proteção.",
-        NextStep.Verify => "Confirme que o bloqueio funciona.",
-        NextStep.OfferLegalTool => "Amplie sua proteção.",
-        NextStep.OfferSupport => "Encontre alguém para conversar.",
+        NextStep.Activate => "Comece por este computador.",
+        NextStep.ReviewProtection => "Complete a sua proteção.",
+        NextStep.VerifyBlocking => "Confirme que o bloqueio funciona.",
+        NextStep.SelfExclude => "Amplie sua proteção.",
+        NextStep.SeekSupport => "Encontre alguém para conversar.",
         _ => "Observe o caminho percorrido.",
     };
 
     public string NextStepBody => Main.NextStep switch
     {
-        NextStep.Verify =>
+        NextStep.VerifyBlocking =>
             "O Recomeço abre o Chrome e o Edge escondidos, com um perfil temporário, e tenta endereços de teste da lista. "
             + "Seus navegadores abertos não são tocados.",
-        NextStep.Enable =>
+        NextStep.Activate =>
             "Um clique inicia a ativação. O Windows vai pedir sua autorização (UAC), porque o bloqueio altera configurações do sistema.",
-        NextStep.ReplaceOrReenable =>
+        NextStep.ReviewProtection =>
             "Algumas camadas estão ausentes ou usam uma lista antiga. Reaplicar a proteção completa e atualiza as camadas, sem apagar configurações de outros programas.",
-        NextStep.OfferLegalTool =>
+        NextStep.SelfExclude =>
             "Conheça a autoexclusão oficial. Ela complementa o bloqueio local e depende de uma solicitação sua no gov.br.",
-        NextStep.OfferSupport =>
+        NextStep.SeekSupport =>
             "Você pode encontrar escuta e grupos de apoio. Decida com quem quer falar.",
         _ => "Veja o tempo de proteção observado e os marcos alcançados, sem cobrança.",
     };
@@ -142,11 +142,11 @@ public sealed class HomeViewModel : PageViewModel
     public string NextStepAction => this switch
     {
         _ when Main.IsBusy => "Aguarde…",
-        _ when Main.NextStep == NextStep.Verify => "Testar o bloqueio agora",
-        _ when Main.NextStep == NextStep.Enable => "Ativar minha proteção",
-        _ when Main.NextStep == NextStep.ReplaceOrReenable => "Reaplicar a proteção",
-        _ when Main.NextStep == NextStep.OfferLegalTool => "Conhecer a autoexclusão",
-        _ when Main.NextStep == NextStep.OfferSupport => "Encontrar apoio",
+        _ when Main.NextStep == NextStep.VerifyBlocking => "Testar o bloqueio agora",
+        _ when Main.NextStep == NextStep.Activate => "Ativar minha proteção",
+        _ when Main.NextStep == NextStep.ReviewProtection => "Reaplicar a proteção",
+        _ when Main.NextStep == NextStep.SelfExclude => "Conhecer a autoexclusão",
+        _ when Main.NextStep == NextStep.SeekSupport => "Encontrar apoio",
         _ => "Ver meu progresso",
     };
 
@@ -154,19 +154,19 @@ public sealed class HomeViewModel : PageViewModel
     {
         switch (Main.NextStep)
         {
-            case NextStep.Verify:
+            case NextStep.VerifyBlocking:
                 await Main.VerifyAsync();
                 break;
-            case NextStep.Enable:
+            case NextStep.Activate:
             // Replacing and re-enabling use the same Enable action as first activation; the broker
             // is expected to bring every layer up to date.
-            case NextStep.ReplaceOrReenable:
+            case NextStep.ReviewProtection:
                 await Main.RunAsync(BrokerAction.Enable);
                 break;
-            case NextStep.OfferLegalTool:
+            case NextStep.SelfExclude:
                 Main.Navigate(Page.SelfExclusion);
                 break;
-            case NextStep.OfferSupport:
+            case NextStep.SeekSupport:
                 Main.Navigate(Page.Support);
                 break;
             // Any step not listed falls through to the progress page, matching the default title,

@@ -50,9 +50,9 @@ public sealed class MainViewModel : ObservableObject
         About = new AboutViewModel(this);
         NavigateCommand = new RelayCommand(p => { if (p is Page page) Navigate(page); });
         RefreshCommand = new AsyncCommand(RefreshAsync, () => !IsBusy);
-        EnableCommand = new AsyncCommand(() => RunAsync(BrokerAction.Apply), () => !IsBusy);
+        EnableCommand = new AsyncCommand(() => RunAsync(BrokerAction.Enable), () => !IsBusy);
         DisableCommand = new AsyncCommand(DisableWithConfirmationAsync, () => !IsBusy);
-        ExtendCommand = new AsyncCommand(() => RunAsync(BrokerAction.ExtendLock), () => !IsBusy && CanExtend);
+        ExtendCommand = new AsyncCommand(() => RunAsync(BrokerAction.Extend), () => !IsBusy && CanExtend);
         NextMessageCommand = new RelayCommand(NextMessage);
         // The starting message is random, and an empty message list would throw here.
         _messageIndex = _random.Next(Motivation.Messages.Count);
@@ -80,11 +80,11 @@ public sealed class MainViewModel : ObservableObject
     public ClockReading ClockNow => new(_clock(), TimeSpan.FromMilliseconds(Environment.TickCount64));
 
     /// <summary>
-    /// A lock counts only while the assessment is Applied or Gambling. In any other state a lock
+    /// A lock counts only while the assessment is Active or Partial. In any other state a lock
     /// stored in the snapshot is ignored, so IsLocked is false and disabling is not blocked.
     /// </summary>
     public CommitmentLock? Lock => _assessment.Level
-        is ProtectionLevel.Applied or ProtectionLevel.Gambling
+        is ProtectionLevel.Active or ProtectionLevel.Partial
         ? _snapshot?.Lock
         : null;
 
@@ -93,10 +93,10 @@ public sealed class MainViewModel : ObservableObject
     public bool IsLocked => LockRemaining > TimeSpan.Zero;
 
     /// <summary>
-    /// Extending is offered only at Applied. With no lock yet it is allowed, and otherwise the lock
+    /// Extending is offered only at Active. With no lock yet it is allowed, and otherwise the lock
     /// decides.
     /// </summary>
-    public bool CanExtend => _assessment.Level == ProtectionLevel.Applied
+    public bool CanExtend => _assessment.Level == ProtectionLevel.Active
         ? Lock?.CanExtend(ClockNow) ?? true
         : false;
 
@@ -320,7 +320,7 @@ public sealed class MainViewModel : ObservableObject
         _assessment = ProtectionEvaluator.Evaluate(snapshot);
         // Browsers started before activation are listed only when the block is fully applied and
         // has an enabling time. They may still bypass the block until they are reopened.
-        _openedBeforeActivation = _assessment.Level == ProtectionLevel.Applied && snapshot.EnabledAt is { } enabledAt
+        _openedBeforeActivation = _assessment.Level == ProtectionLevel.Active && snapshot.EnabledAt is { } enabledAt
             ? _protection.BrowsersStartedBefore(enabledAt)
             : [];
         // Every refresh feeds the observed level into the journey and saves it, so progress
@@ -338,12 +338,12 @@ public sealed class MainViewModel : ObservableObject
             await RefreshAsync();
             // The state is re-read first so that testing is refused unless the protection is fully
             // applied right now.
-            if (_assessment.Level != ProtectionLevel.Applied)
+            if (_assessment.Level != ProtectionLevel.Active)
             {
                 LastOperation = new OperationFeedback(
-                    Success: false,
-                    Summary: "Nada para testar ainda.",
-                    Explanation: "A proteção não está aplicada por completo. Ative ou reaplique antes de testar.",
+                    Positive: false,
+                    Title: "Nada para testar ainda.",
+                    Message: "A proteção não está aplicada por completo. Ative ou reaplique antes de testar.",
                     Details: []);
                 return;
             }
@@ -358,9 +358,9 @@ public sealed class MainViewModel : ObservableObject
                     or System.ComponentModel.Win32Exception)
             {
                 LastOperation = new OperationFeedback(
-                    Success: false,
-                    Summary: "Não foi possível testar.",
-                    Explanation: exception.Message,
+                    Positive: false,
+                    Title: "Não foi possível testar.",
+                    Message: exception.Message,
                     Details: []);
                 return;
             }
@@ -438,7 +438,7 @@ public sealed class MainViewModel : ObservableObject
             "Desativar mesmo assim",
             "Manter a proteção"))
         {
-            await RunAsync(BrokerAction.Remove);
+            await RunAsync(BrokerAction.Disable);
         }
     }
 
@@ -450,7 +450,7 @@ public sealed class MainViewModel : ObservableObject
         // The message is built before NextMessage so the dialog quotes the message currently on
         // screen.
         var message = $"Você combinou consigo mesmo esperar antes de desativar. Faltam {DurationText.Of(remaining)} (até {end:dd/MM} às {end:HH:mm})." +
-            $"\n\n“{CurrentMessage}”\n— Marcos Lima" +
+            $"\n\n“{CurrentMessage}”\n— {Motivation.Signature}" +
             "\n\nSe este é um momento difícil, o CVV atende pelo 188, 24 horas.";
 
         NextMessage();
@@ -472,7 +472,7 @@ public sealed class MainViewModel : ObservableObject
 
         if (extend)
         {
-            await RunAsync(BrokerAction.ExtendLock);
+            await RunAsync(BrokerAction.Extend);
         }
     }
 
@@ -481,16 +481,16 @@ public sealed class MainViewModel : ObservableObject
         IsBusy = true;
         BusyMessage = action switch
         {
-            BrokerAction.Apply => "Ativando… Confirme a permissão do Windows (UAC).",
-            BrokerAction.ExtendLock => "Aumentando a espera… Confirme a permissão do Windows (UAC).",
+            BrokerAction.Enable => "Ativando… Confirme a permissão do Windows (UAC).",
+            BrokerAction.Extend => "Aumentando a espera… Confirme a permissão do Windows (UAC).",
             _ => "Desativando… Confirme a permissão do Windows (UAC)."
         };
         try
         {
             var result = await _protection.RunAsync(action);
-            // The journey ends only after a successful Remove. A failed or cancelled removal
+            // The journey ends only after a successful Disable. A failed or cancelled removal
             // leaves the recorded journey running.
-            if (action == BrokerAction.Remove && result.Succeeded)
+            if (action == BrokerAction.Disable && result.Succeeded)
             {
                 Update(_data with { Journey = JourneyTracker.End(_data.Journey, _clock()) });
             }
@@ -507,9 +507,9 @@ public sealed class MainViewModel : ObservableObject
         }
 
         // Verification runs only after the finally block has cleared IsBusy, because VerifyAsync
-        // sets and clears IsBusy itself. It is skipped when Apply failed or left protection short
-        // of Applied.
-        if (action == BrokerAction.Apply && _assessment.Level == ProtectionLevel.Applied)
+        // sets and clears IsBusy itself. It is skipped when Enable failed or left protection short
+        // of Active.
+        if (action == BrokerAction.Enable && _assessment.Level == ProtectionLevel.Active)
         {
             // VerifyAsync overwrites LastOperation, so the apply feedback is kept here and its
             // details are placed ahead of the verification details. When verification returns

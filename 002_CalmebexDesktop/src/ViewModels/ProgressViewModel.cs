@@ -19,10 +19,10 @@ public sealed class ProgressViewModel : PageViewModel
     private JourneyView J => Main.Journey;
 
     /// <summary>
-    /// When the journey is inactive, Protecting at the level still reads as incomplete rather than
+    /// When the journey is inactive, Partial at the level still reads as incomplete rather than
     /// as no protection, so the two cases get distinct wording.
     /// </summary>
-    public string NowLabel => !J.Active ? (Main.Level == ProtectionLevel.Protecting ? "Proteção incompleta agora" : "Proteção não está ativa agora") : "Proteção ativa agora";
+    public string NowLabel => !J.Active ? (Main.Level == ProtectionLevel.Partial ? "Proteção incompleta agora" : "Proteção não está ativa agora") : "Proteção ativa agora";
 
     /// <summary>
     /// Zero completed days gets its own headline, so the first day never reads as "0 dias"; exactly
@@ -49,7 +49,7 @@ public sealed class ProgressViewModel : PageViewModel
         ? $"Primeira proteção observada: {at.ToLocalTime():dd/MM/yyyy}"
         : null;
 
-    public bool ActivationDone => Main.Effective == EffectiveState.Active;
+    public bool ActivationDone => Main.Effective == EffectiveState.Confirmed;
 
     /// <summary>
     /// Self-reported and reversible; the setter goes through Main so the change is persisted there.
@@ -77,13 +77,13 @@ public sealed class ProgressViewModel : PageViewModel
             var label = Days(day);
             string text = state switch
             {
-                MilestoneState.InProgress => "Neste período",
-                MilestoneState.Reached => "Já alcançado",
+                MilestoneState.ReachedNow => "Neste período",
+                MilestoneState.ReachedBefore => "Já alcançado",
                 _ => "Por vir",
             };
             // In-progress counts as reached for this flag, so only upcoming milestones stay
             // unmarked.
-            return new MilestoneRow(label, text, state != MilestoneState.Upcoming);
+            return new MilestoneRow(label, text, state != MilestoneState.Ahead);
         }).ToList();
 
     public string Disclosure =>

@@ -26,7 +26,7 @@ public sealed class ProtectionViewModel : PageViewModel
     public string StatusTitle => Main.Home.StatusTitle;
     public Tone StatusTone => Main.Home.StatusTone;
     public string CheckedAt => Main.Home.CheckedAt;
-    public bool IsActive => Main.Level is ProtectionLevel.Enabled;
+    public bool IsActive => Main.Level is ProtectionLevel.Active;
     public bool ShowVerifyButton => Main.Home.ShowVerifyButton;
 
     // ---- A - Measured verification (COMP 4.16 P2) ---------------------------
@@ -53,14 +53,14 @@ public sealed class ProtectionViewModel : PageViewModel
                     continue;
                 }
 
-                // Every check that is not BrowserPolicy is labelled as the PAC list, so a new
+                // Every check that is not PolicyDirect is labelled as the PAC list, so a new
                 // layer kind would show under that name.
                 var blockings = string.Join(" · ", browser.Checks.Select(c =>
-                    (c.Layer is BlockLayer.BrowserPolicy ? "bloqueio do navegador" : "lista completa (PAC)")
+                    (c.Layer is BlockLayer.PolicyDirect ? "bloqueio do navegador" : "lista completa (PAC)")
                     + ": " + Outcome(c.Outcome)));
                 rows.Add(new LayerRow(
                     name,
-                    $"{blockings} · fora da lista: {(browser.UnlistedControl is ProbeOutcome.Allowed ? "liberado" : "inesperado")}",
+                    $"{blockings} · fora da lista: {(browser.UnlistedControl is ProbeOutcome.NotBlocked ? "liberado" : "inesperado")}",
                     browser.Confirmed ? Tone.Good : Tone.Attention));
             }
 
@@ -82,7 +82,7 @@ public sealed class ProtectionViewModel : PageViewModel
 
     public string VerificationSummary => Main.CurrentVerification is { } v
         ? $"Último teste: {v.At:dd/MM HH:mm}, em navegadores abertos pelo teste, com perfil temporário."
-        : Main.Level is ProtectionLevel.Enabled
+        : Main.Level is ProtectionLevel.Active
             ? "Esta configuração ainda não foi testada."
             : "O teste fica disponível depois que a proteção estiver aplicada.";
 
@@ -132,13 +132,13 @@ public sealed class ProtectionViewModel : PageViewModel
     private static string Outcome(ProbeOutcome outcome) => outcome switch
     {
         ProbeOutcome.Blocked => "bloqueou",
-        ProbeOutcome.Allowed => "NÃO bloqueou",
+        ProbeOutcome.NotBlocked => "NÃO bloqueou",
         _ => "sem resultado",
     };
 
     // ---- Commitment (AD 29, AC-22) ------------------------------------------
 
-    public bool CanDisable => Main.Level is ProtectionLevel.Tampered or ProtectionLevel.Enabled;
+    public bool CanDisable => Main.Level is ProtectionLevel.Partial or ProtectionLevel.Active;
 
     /// <summary>
     /// While locked the label shows remaining time; disabling stays governed by the Windows-side
@@ -148,7 +148,7 @@ public sealed class ProtectionViewModel : PageViewModel
         ? "Desativar · faltam " + DurationText.Of(Main.LockRemaining)
         : "Desativar a proteção";
 
-    public bool ShowCommitment => Main.Level is ProtectionLevel.Enabled || Main.IsLocked;
+    public bool ShowCommitment => Main.Level is ProtectionLevel.Active || Main.IsLocked;
 
     public string CommitmentTitle => Main.IsLocked
         ? "Faltam " + DurationText.Of(Main.LockRemaining) + " para poder desativar"
@@ -172,12 +172,12 @@ public sealed class ProtectionViewModel : PageViewModel
     // ---- Mensagem (AC-09.3) -------------------------------------------------
 
     public string Message => "“" + Main.CurrentMessage + "”";
-    public string Signature => "— Marcos Ribeiro";
+    public string Signature => "— " + Motivation.Signature;
 
     // ---- Ativar / reaplicar -------------------------------------------------
 
-    public string EnableLabel => Main.Level is ProtectionLevel.Tampered
-        || Main.Effective is EffectiveState.VerificationFailed
+    public string EnableLabel => Main.Level is ProtectionLevel.Partial
+        || Main.Effective is EffectiveState.NotBlocking
         ? "Reaplicar a proteção"
         : "Ativar a proteção";
 
@@ -185,7 +185,7 @@ public sealed class ProtectionViewModel : PageViewModel
     /// Shown when protection is not enabled, or when the last verification failed even though
     /// configuration is in place.
     /// </summary>
-    public bool ShowEnable => !IsActive || Main.Effective is EffectiveState.VerificationFailed;
+    public bool ShowEnable => !IsActive || Main.Effective is EffectiveState.NotBlocking;
 
     // ---- Camadas e listas (linguagem funcional, Decision 2.13) -------------
 
@@ -250,10 +250,10 @@ public sealed class ProtectionViewModel : PageViewModel
     }
 
     /// <summary>
-    /// Missing layers are listed only in the Tampered level; other levels show none.
+    /// Missing layers are listed only in the Partial level; other levels show none.
     /// </summary>
     public IReadOnlyList<string> MissingLayers =>
-        Main.Level is ProtectionLevel.Tampered ? Main.Assessment.MissingLayers : Array.Empty<string>();
+        Main.Level is ProtectionLevel.Partial ? Main.Assessment.MissingLayers : Array.Empty<string>();
 
     // Trust is a visible zero, never "despite being in the file" (Decision 2.5).
     public string? IgnoredTermsNote => Main.Snapshot is { IgnoredTerms: > 0 } s

@@ -36,33 +36,33 @@ public sealed record OperationFeedback(
             steps.AddRange(report.KeptThirdPartyValues.Select(k => "Mantido, pois foi alterado por outro programa: " + k));
         }
 
-        // Only Ok counts as positive; every other code, including unknown ones, produces a
+        // Only Success counts as positive; every other code, including unknown ones, produces a
         // negative feedback.
         return result.Code switch
         {
-            BrokerExitCode.Ok => new OperationFeedback(
+            BrokerExitCode.Success => new OperationFeedback(
                 true,
                 action switch
                 {
-                    BrokerAction.Activate => "Configuração aplicada.",
+                    BrokerAction.Enable => "Configuração aplicada.",
                     BrokerAction.Extend => "Espera aumentada.",
                     _ => "Proteção desativada.",
                 },
                 action switch
                 {
-                    BrokerAction.Activate => "Agora o Recomeço testa o bloqueio. Nos navegadores que já estavam abertos, ele só vale depois de fechá-los por completo: no Chrome, menu ⋮ → Sair; no Edge, menu … → Fechar o Microsoft Edge. O Recomeço não fecha seus navegadores.",
+                    BrokerAction.Enable => "Agora o Recomeço testa o bloqueio. Nos navegadores que já estavam abertos, ele só vale depois de fechá-los por completo: no Chrome, menu ⋮ → Sair; no Edge, menu … → Fechar o Microsoft Edge. O Recomeço não fecha seus navegadores.",
                     BrokerAction.Extend => "Mais 24 horas de proteção garantida. Cada hora a mais é uma escolha sua a favor do seu recomeço.",
                     _ => "Reabra o navegador para a mudança valer. Configurações que já existiam antes foram devolvidas.",
                 },
                 steps),
 
-            BrokerExitCode.DelayNotFinished => new OperationFeedback(
+            BrokerExitCode.Locked => new OperationFeedback(
                 false,
                 "A proteção continua ativa.",
                 result.Message ?? "A espera antes de desativar ainda não terminou. Nada foi alterado.",
                 steps),
 
-            BrokerExitCode.Cancelled => new OperationFeedback(
+            BrokerExitCode.ElevationCancelled => new OperationFeedback(
                 false,
                 "Nada foi alterado.",
                 "A permissão do Windows foi cancelada. Você pode tentar de novo quando quiser.",
@@ -76,13 +76,13 @@ public sealed record OperationFeedback(
                     + " Use “Desativar” para desfazer com segurança.",
                 steps),
 
-            BrokerExitCode.RejectedUnsafeContent => new OperationFeedback(
+            BrokerExitCode.Refused => new OperationFeedback(
                 false,
                 "Nada foi alterado.",
                 result.Message ?? "A operação foi recusada para não danificar configurações.",
                 steps),
 
-            BrokerExitCode.AlreadyRunning => new OperationFeedback(
+            BrokerExitCode.Busy => new OperationFeedback(
                 false,
                 "Aguarde.",
                 "Outra operação de proteção já está em andamento.",

@@ -44,7 +44,7 @@ public static class VerificationFeedback
             // The unlisted-address control is expected to open normally; any other outcome is
             // reported as unexpected even if the layers blocked.
             details.Add(
-                $"{name}, endereço fora da lista: {(browser.UnlistedControl == ProbeOutcome.OpenedNormally ? "liberado, como esperado" : "resultado inesperado")}.");
+                $"{name}, endereço fora da lista: {(browser.UnlistedControl == ProbeOutcome.NotBlocked ? "liberado, como esperado" : "resultado inesperado")}.");
         }
         if (result.SystemResolver is LayerCheck system)
         {
@@ -69,12 +69,12 @@ public static class VerificationFeedback
 
         return state switch
         {
-            EffectiveState.Active => new OperationFeedback(
+            EffectiveState.Confirmed => new OperationFeedback(
                 true,
                 $"Bloqueio confirmado em {confirmed}.",
                 $"O teste abriu cada navegador de novo, com um perfil temporário, e os endereços de teste da lista foram bloqueados.{alreadyOpen}",
                 details),
-            EffectiveState.Degraded => new OperationFeedback(
+            EffectiveState.NotBlocking => new OperationFeedback(
                 false,
                 "O bloqueio NÃO foi confirmado.",
                 "Pelo menos uma camada não bloqueou: "
@@ -96,8 +96,8 @@ public static class VerificationFeedback
     /// </summary>
     private static string LayerName(BlockLayer layer) => layer switch
     {
-        BlockLayer.NavigatorPolicy => "bloqueio do próprio navegador",
-        BlockLayer.ProxyList => "lista completa (PAC)",
+        BlockLayer.PolicyDirect => "bloqueio do próprio navegador",
+        BlockLayer.PolicyPac => "lista completa (PAC)",
         _ => "arquivo hosts",
     };
 
@@ -107,7 +107,7 @@ public static class VerificationFeedback
     private static string OutcomeText(ProbeOutcome outcome) => outcome switch
     {
         ProbeOutcome.Blocked => "bloqueou",
-        ProbeOutcome.OpenedNormally => "NÃO bloqueou",
+        ProbeOutcome.NotBlocked => "NÃO bloqueou",
         _ => "sem resultado",
     };
 }

@@ -1,0 +1,3 @@
+namespace Calmebex.Desktop.ViewModels;
+
+public enum Page { Home, Protection, SelfExclusion, Support, Progress, About }
