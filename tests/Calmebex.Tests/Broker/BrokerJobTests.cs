@@ -46,6 +46,8 @@ public class BrokerJobTests
 
         File.Delete(m.Layout.LockFile);
         Assert.True(guard.RemainingBeforeDisable() > TimeSpan.FromHours(23));
+        File.WriteAllText(m.Layout.LockFile, "{ ilegível");
+        Assert.True(guard.RemainingBeforeDisable() > TimeSpan.FromHours(23));
 
         WriteLock(m, CommitmentLock.FromEnabledAt(DateTimeOffset.Now.AddHours(-25)));
         Assert.Equal(TimeSpan.Zero, guard.RemainingBeforeDisable());
