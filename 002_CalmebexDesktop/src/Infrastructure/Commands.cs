@@ -39,9 +39,7 @@ public sealed class AsyncCommand(Func<Task> execute, Func<bool>? canExecute = nu
 
     public bool CanExecute(object? parameter) => !_running && (canExecute?.Invoke() ?? true);
 
-    public async void Execute(object? parameter) => await ExecuteAsync();
-
-    public async Task ExecuteAsync()
+    public async void Execute(object? parameter)
     {
         if (_running)
         {
