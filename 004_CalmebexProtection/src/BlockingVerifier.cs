@@ -134,8 +134,9 @@ public sealed class BlockingVerifier
     /// Runs one URL and classifies what the browser produced.
     private async Task<(ErrorPage.Kind Kind, string Detail)> ProbeAsync(InstalledBrowser browser, string profile, string host, CancellationToken cancellation)
     {
-        // English UI keeps error pages classifiable by fixed text, and --dump-dom prints the final
-        // page DOM to stdout for ErrorPage.Classify.
+        // English UI keeps error pages classifiable by fixed text; --dump-dom prints the final page
+        // DOM to stdout, and a page that fails to load is reported on stderr as a
+        // "Page load failed: net::ERR_..." line, both read by ErrorPage.Classify.
         ProcessRun run = await _runner.RunAsync(browser.ExecutablePath, new[]
         {
             "--headless=new",

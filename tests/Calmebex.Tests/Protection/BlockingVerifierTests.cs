@@ -58,6 +58,27 @@ public class BlockingVerifierTests
     }
 
     [Fact]
+    public async Task A_load_failure_printed_on_standard_error_confirms_the_browser()
+    {
+        using var machine = new TempMachine();
+        var browser = Path.Combine(machine.Root, "chromium");
+        File.WriteAllText(browser, """
+            #!/bin/sh
+            for a; do url=$a; done
+            case "$url" in
+              *.invalid/) echo "[0101/1:INFO] Page load failed: net::ERR_NAME_NOT_RESOLVED" >&2 ;;
+              *) echo "[0101/1:INFO] Page load failed: net::ERR_BLOCKED_BY_ADMINISTRATOR" >&2 ;;
+            esac
+            """.ReplaceLineEndings("\n"));
+        File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var result = await new BlockingVerifier(new ProcessRunner(), () => [new(Browser.Chrome, "156", browser)],
+            _ => Task.FromResult(new[] { IPAddress.Any })).VerifyAsync(["bet.com"], "fp");
+
+        Assert.True(Assert.Single(result.Browsers).Confirmed);
+    }
+
+    [Fact]
     public void Error_pages_are_classified_by_their_network_code()
     {
         Assert.Equal(ErrorPage.Kind.Empty, ErrorPage.Classify("").Kind);
