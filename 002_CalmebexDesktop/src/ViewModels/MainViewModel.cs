@@ -148,7 +148,13 @@ public sealed class MainViewModel : ObservableObject
     public CoverageAnswer? CoverageResult
     {
         get => _coverageResult;
-        private set => Set(ref _coverageResult, value);
+        private set
+        {
+            if (Set(ref _coverageResult, value))
+            {
+                ProtectionPage.Refresh();
+            }
+        }
     }
 
     public IReadOnlyList<RunningBrowser> OpenedBeforeActivation => _openedBeforeActivation;
@@ -270,7 +276,13 @@ public sealed class MainViewModel : ObservableObject
     public bool IsBusy
     {
         get => _isBusy;
-        private set => Set(ref _isBusy, value);
+        private set
+        {
+            if (Set(ref _isBusy, value))
+            {
+                Home.Refresh();
+            }
+        }
     }
 
     public string? BusyMessage

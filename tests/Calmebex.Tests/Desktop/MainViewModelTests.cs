@@ -64,6 +64,12 @@ public class MainViewModelTests
         var main = Main(m);
         await main.InitializeAsync();
         Assert.True(main.IsOnboarding);
+        var homeAfterBusy = false;
+        main.Home.PropertyChanged += (_, _) => homeAfterBusy |= !main.IsBusy;
+        await main.VerifyAsync();
+        Assert.Equal("Nada para testar ainda.", main.LastOperation!.Title);
+        Assert.True(homeAfterBusy);
+        Assert.Equal("Ativar minha proteção", main.Home.NextStepAction);
 
         main.Onboarding.NextCommand.Execute(null);
         main.Onboarding.NextCommand.Execute(null);
@@ -86,8 +92,12 @@ public class MainViewModelTests
         var main = Main(m);
         await main.InitializeAsync();
 
+        var notified = new List<string?>();
+        main.ProtectionPage.PropertyChanged += (_, e) => notified.Add(e.PropertyName);
         main.ProtectionPage.CoverageQuery = "https://www.bet365.com/pt/esportes";
+        notified.Clear();
         main.CheckCoverageCommand.Execute(null);
+        Assert.Contains(notified, name => name is "" or nameof(main.ProtectionPage.CoverageText));
         Assert.Equal("www.bet365.com está coberto (bet365.com, posição 1). Bloqueio do próprio navegador e lista completa (PAC), além do arquivo hosts.",
             main.ProtectionPage.CoverageText);
 
