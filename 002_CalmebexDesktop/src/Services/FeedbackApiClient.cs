@@ -89,7 +89,7 @@ public sealed class FeedbackApiClient : IDisposable
                 new { domain = hostname, reason }, cancellationToken);
             // The body is parsed before the status check so that error responses can supply an
             // error code to ApiError.
-            JsonDocument json = await ParseAsync(response, cancellationToken);
+            using JsonDocument json = await ParseAsync(response, cancellationToken);
             if (response.StatusCode is not (HttpStatusCode.Created or HttpStatusCode.OK))
                 throw ApiError(json, response.StatusCode);
             FeedbackTicket ticket = Ticket(json);
@@ -117,7 +117,7 @@ public sealed class FeedbackApiClient : IDisposable
             using HttpResponseMessage response = await AuthorizedAsync(HttpMethod.Get,
                 (falsePositive ? "/v1/feedback/false-positives/" : "/v1/feedback/domains/") + ticketId,
                 null, cancellationToken);
-            JsonDocument json = await ParseAsync(response, cancellationToken);
+            using JsonDocument json = await ParseAsync(response, cancellationToken);
             if (response.StatusCode is not HttpStatusCode.OK)
                 throw ApiError(json, response.StatusCode);
             return Ticket(json);
@@ -279,7 +279,10 @@ public sealed class FeedbackApiClient : IDisposable
             if (output.Length + count > MaxResponseBytes) throw new InvalidDataException("Resposta da API excede limite.");
             output.Write(chunk, 0, count);
         }
-        return JsonDocument.Parse(output.ToArray());
+        // An error body that is not JSON, such as a gateway's HTML page, reads as an empty object,
+        // so ApiError falls back to the message with the HTTP status.
+        try { return JsonDocument.Parse(output.ToArray()); }
+        catch (JsonException) when (!response.IsSuccessStatusCode) { return JsonDocument.Parse("{}"); }
     }
 
     private static FeedbackTicket Ticket(JsonDocument doc)

@@ -81,8 +81,8 @@ public sealed class ProgressViewModel : PageViewModel
                 MilestoneState.ReachedBefore => "Já alcançado",
                 _ => "Por vir",
             };
-            // In-progress counts as reached for this flag, so only upcoming milestones stay
-            // unmarked.
+            // A milestone reached in the current stretch counts as reached for this flag, so only
+            // milestones still ahead stay unmarked.
             return new MilestoneRow(label, text, state != MilestoneState.Ahead);
         }).ToList();
 
