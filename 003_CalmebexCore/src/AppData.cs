@@ -66,11 +66,22 @@ public sealed class AppStore
             // The UTC timestamp to the second keeps separate failures in separate backups; two
             // failures in the same second overwrite each other.
             var backup = $"{_path}.corrupt-{DateTime.UtcNow:yyyyMMddHHmmss}";
-            // If the move fails, the original file stays in place and the load still returns
-            // defaults, so startup never fails on bad data.
-            try { File.Move(_path, backup, overwrite: true); } catch (IOException) { }
-            LastLoadProblem = "Os dados locais não puderam ser lidos e foram preservados em " +
-                              backup + ".";
+            // If the move fails, the original is copied to the backup instead; if that fails too,
+            // the problem says so. Either way the load still returns defaults, so startup never
+            // fails on bad data.
+            string? failure = null;
+            try { File.Move(_path, backup, overwrite: true); }
+            catch (Exception moveError) when (moveError is IOException or UnauthorizedAccessException)
+            {
+                try { File.Copy(_path, backup, overwrite: true); }
+                catch (Exception copyError) when (copyError is IOException or UnauthorizedAccessException)
+                {
+                    failure = copyError.Message;
+                }
+            }
+            LastLoadProblem = failure is null
+                ? "Os dados locais não puderam ser lidos e foram preservados em " + backup + "."
+                : "Os dados locais não puderam ser lidos nem preservados em " + backup + ": " + failure;
             return new AppData();
         }
     }

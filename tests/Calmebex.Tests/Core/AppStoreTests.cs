@@ -49,5 +49,14 @@ public sealed class AppStoreTests : IDisposable
         Assert.Equal("{ not json", File.ReadAllText(backup));
         Assert.Contains(backup, store.LastLoadProblem);
         Assert.False(File.Exists(Path.Combine(_dir, "app.json")));
+
+        // A backup name that cannot be written leaves the original in place and is not reported as preserved.
+        File.Delete(backup);
+        File.WriteAllText(Path.Combine(_dir, "app.json"), "{ not json");
+        for (int s = 0; s < 10; s++)
+            Directory.CreateDirectory(Path.Combine(_dir, $"app.json.corrupt-{DateTime.UtcNow.AddSeconds(s):yyyyMMddHHmmss}"));
+        store.Load();
+        Assert.DoesNotContain("foram preservados", store.LastLoadProblem);
+        Assert.Equal("{ not json", File.ReadAllText(Path.Combine(_dir, "app.json")));
     }
 }
