@@ -34,7 +34,7 @@ public static partial class TextFiles
         // Strips one final terminator so the split yields no empty last line: "a\r\nb\r\n" gives
         // [a, b] with trailing true.
         string body = text.EndsWith('\n') ? text[..^1] : text;
-        if (body.EndsWith('\r')) body = body[..^1];
+        if (trailing && body.EndsWith('\r')) body = body[..^1];
         return (text.Length == 0 ? Array.Empty<string>() : NewLines().Split(body), new(encoding, bytes[..start], newLine, trailing));
     }
 
