@@ -296,9 +296,11 @@ public sealed class FeedbackApiClient : IDisposable
 
     private static InvalidOperationException ApiError(JsonDocument json, HttpStatusCode status)
     {
-        // Unknown or missing error codes fall back to a generic message that shows the HTTP
-        // status, so the user sees one of a fixed set of texts.
-        string code = json.RootElement.TryGetProperty("error", out JsonElement value) ? value.GetString() ?? "" : "";
+        // Unknown, missing or non-text error codes, and bodies that are not objects, fall back to a
+        // generic message that shows the HTTP status, so the user sees one of a fixed set of texts.
+        JsonElement root = json.RootElement;
+        string code = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("error", out JsonElement value) &&
+            value.ValueKind == JsonValueKind.String ? value.GetString()! : "";
         string message = code switch
         {
             "already_in_reviewed_catalog" => "O domínio já faz parte do catálogo revisado.",
