@@ -89,7 +89,7 @@ public sealed class HomeViewModel : PageViewModel
 
     public string CheckedAt => Main.Snapshot is { } s ? $"Conferido às {s.ReadAt:HH:mm}" : "Conferindo…";
 
-    // Period of complete protection, not of installation (AC-35.2).
+    // Period of complete protection, not of installation.
     public string? PeriodText
     {
         get
@@ -106,9 +106,9 @@ public sealed class HomeViewModel : PageViewModel
         }
     }
 
-    // The single primary action for the next situation (Decision 6.4). It
+    // The single primary action for the next situation. It
     // reflects the same NextStep the dashboard banner uses, so the button and
-    // the banner can never tell two different stories (AC-34.2).
+    // the banner can never tell two different stories.
     public string NextStepTitle => Main.NextStep switch
     {
         NextStep.Activate => "Comece por este computador.",

@@ -6,7 +6,7 @@ using Calmebex.Protection;
 
 namespace Calmebex.Desktop.ViewModels;
 
-/// <summary>One truthful, exportable block of the VerificationResult (COMP 4.16).</summary>
+/// <summary>One truthful, exportable block of the VerificationResult.</summary>
 public sealed record LayerRow(
     string Name, string State, Tone Tone, string? Detail = null);
 
@@ -29,7 +29,7 @@ public sealed class ProtectionViewModel : PageViewModel
     public bool IsActive => Main.Level is ProtectionLevel.Active;
     public bool ShowVerifyButton => Main.Home.ShowVerifyButton;
 
-    // ---- A - Measured verification (COMP 4.16 P2) ---------------------------
+    // ---- Measured verification ---------------------------------------------
 
     // Never presented as the product working: only pages reached when tests ran.
     public IReadOnlyList<LayerRow> VerificationRows
@@ -94,11 +94,11 @@ public sealed class ProtectionViewModel : PageViewModel
         : string.Join(", ", Main.OpenedBeforeActivation.Select(b =>
             $"{Names.Of(b.Browser)} (aberto desde {b.StartedAt:HH:mm})"));
 
-    // ---- B - Coverage evidence (Match B, explanatory only) ------------------
+    // ---- Coverage evidence (explanatory only) -------------------------------
 
     // Not a per-user gate: the native policy is machine-wide, so a per-user
-    // list can never decide which sites a user's browsers *block* (DT-12,
-    // Match B, Decision 2.15). This answer always uses the current review.
+    // list can never decide which sites a user's browsers *block*. This
+    // answer always uses the current review.
     public string CoverageQuery
     {
         get => Main.CoverageQuery;
@@ -136,7 +136,7 @@ public sealed class ProtectionViewModel : PageViewModel
         _ => "sem resultado",
     };
 
-    // ---- Commitment (AD 29, AC-22) ------------------------------------------
+    // ---- Commitment ----------------------------------------------------------
 
     public bool CanDisable => Main.Level is ProtectionLevel.Partial or ProtectionLevel.Active;
 
@@ -169,7 +169,7 @@ public sealed class ProtectionViewModel : PageViewModel
         ? "Soma mais 24 horas à espera. Pede a autorização do Windows (UAC) e não dá para diminuir depois."
         : $"A espera já está perto do limite de {CommitmentLock.MaxRemaining.TotalDays:0} dias.";
 
-    // ---- Mensagem (AC-09.3) -------------------------------------------------
+    // ---- Mensagem ------------------------------------------------------------
 
     public string Message => "“" + Main.CurrentMessage + "”";
     public string Signature => "— " + Motivation.Signature;
@@ -187,7 +187,7 @@ public sealed class ProtectionViewModel : PageViewModel
     /// </summary>
     public bool ShowEnable => !IsActive || Main.Effective is EffectiveState.NotBlocking;
 
-    // ---- Camadas e listas (linguagem funcional, Decision 2.13) -------------
+    // ---- Camadas e listas (linguagem funcional) -----------------------------
 
     public string ListSummary => Main.Snapshot is { } snapshot && snapshot.ListDomainCount > 0
         ? $"{snapshot.ListDomainCount.ToString("N0", PtBr)} domínios na lista. " +
@@ -219,7 +219,7 @@ public sealed class ProtectionViewModel : PageViewModel
             foreach (var layer in snapshot.Browsers)
             {
                 var parts = new List<string> { layer.DohDisabled ? "DNS seguro desligado" : "DNS seguro sem ajuste" };
-                // Brave never gets a PAC (DT-11): its component breaks Google
+                // Brave never gets a PAC: its component breaks Google
                 // scripts, uninstalled PACs get cached, and Brave issue 33674
                 // (fetch/XHR/WebSocket) makes a PAC unable to block what it
                 // claims. Native policy is the only per-browser blocking there
@@ -255,7 +255,7 @@ public sealed class ProtectionViewModel : PageViewModel
     public IReadOnlyList<string> MissingLayers =>
         Main.Level is ProtectionLevel.Partial ? Main.Assessment.MissingLayers : Array.Empty<string>();
 
-    // Trust is a visible zero, never "despite being in the file" (Decision 2.5).
+    // Trust is a visible zero, never "despite being in the file".
     public string? IgnoredTermsNote => Main.Snapshot is { IgnoredTerms: > 0 } s
         ? $"terms.txt tem {s.IgnoredTerms} termo(s), ignorados: o bloqueio por termo está desativado porque bloqueava sites legítimos."
         : null;
