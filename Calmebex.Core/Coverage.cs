@@ -38,7 +38,7 @@ public static class Coverage
 {
     /// <param name="nativeLimit">Até quanto o bloqueio nativo enxerga — só para relatar se a CAMADA do
     /// navegador ou a do sistema o produz.</param>
-    public static CoverageAnswer Check(string input, IReadOnlyList<string> orderedDomains, int nativeLimit = 1000)
+    public static CoverageAnswer Check(string input, IReadOnlyList<string> orderedDomains, int nativeLimit = ProtectionSnapshot.BrowserPolicyLimit)
     {
         ArgumentNullException.ThrowIfNull(orderedDomains);
 

@@ -87,7 +87,7 @@ public sealed class ProtectionEngine
         // never the project's.
         report.Warnings.AddRange(ProxyConflicts(internetKey));
 
-        var pac = Pac.Build(list.Domains, "127.0.0.1:9");
+        var pac = Pac.Build(list.Domains, Marks.BlackholeProxy);
         var proxySettings = Pac.ProxySettingsJson(pac);
 
         HostsBlock.RemoveOwn(TextFiles.Read(_layout.HostsPath).Lines);
@@ -103,9 +103,9 @@ public sealed class ProtectionEngine
         {
             // Backup único, antes da primeira escrita: nunca é sobrescrito,
             // então continua sendo o original mesmo depois de edições anteriores.
-            if (!File.Exists(_layout.HostsPath + ".betblocker.bak"))
+            if (!File.Exists(_layout.HostsPath + Marks.HostsBackupSuffix))
             {
-                File.Copy(_layout.HostsPath, _layout.HostsPath + ".betblocker.bak");
+                File.Copy(_layout.HostsPath, _layout.HostsPath + Marks.HostsBackupSuffix);
             }
 
             report.Steps.Add(HostsBlock.Update(_layout.HostsPath, list.Domains)
@@ -249,7 +249,7 @@ public sealed class ProtectionEngine
             var doh = _registry.GetValue(key, "DnsOverHttpsMode") as string;
             // "off" é o que este projeto escreve; se já estiver assim ao ativar,
             // guardá-lo faria o disable restaurá-lo como se fosse um valor da pessoa.
-            if (doh == "off")
+            if (doh == Marks.OwnDohMode)
             {
                 doh = null;
             }
@@ -293,14 +293,14 @@ public sealed class ProtectionEngine
     {
         // Example: 2500 domains give 1000 native entries, named 9000 to 9999. The rest are covered
         // only by the PAC.
-        var nativeLimit = Math.Min(domains.Count, 1000);
-        var subset = domains.Take(1000).ToList();
+        var nativeLimit = Math.Min(domains.Count, Marks.BrowserPolicyMaxEntries);
+        var subset = domains.Take(Marks.BrowserPolicyMaxEntries).ToList();
 
         foreach (var browser in Chromium)
         {
             var key = _layout.BrowserKey(browser);
             created.AddRange(_registry.EnsureKey(key));
-            _registry.SetString(key, "DnsOverHttpsMode", "off");
+            _registry.SetString(key, "DnsOverHttpsMode", Marks.OwnDohMode);
             _registry.SetString(key, "ProxySettings", proxyJson);
 
             var listKey = $@"{key}\URLBlocklist";
@@ -310,7 +310,7 @@ public sealed class ProtectionEngine
             ClearOwnEntries(listKey);
             for (var i = 0; i < subset.Count; i++)
             {
-                _registry.SetString(listKey, (9000 + i).ToString(CultureInfo.InvariantCulture), subset[i]);
+                _registry.SetString(listKey, (Marks.PolicyIndexBase + i).ToString(CultureInfo.InvariantCulture), subset[i]);
             }
         }
 
@@ -324,7 +324,7 @@ public sealed class ProtectionEngine
         ClearOwnEntries(filter);
         for (var i = 0; i < subset.Count; i++)
         {
-            _registry.SetString(filter, (9000 + i).ToString(CultureInfo.InvariantCulture), "*://*." + subset[i] + "/*");
+            _registry.SetString(filter, (Marks.PolicyIndexBase + i).ToString(CultureInfo.InvariantCulture), "*://*." + subset[i] + "/*");
         }
 
         return nativeLimit;
@@ -346,7 +346,7 @@ public sealed class ProtectionEngine
             var dohValue = _registry.GetValue(key, "DnsOverHttpsMode");
             // "off" is treated as the project's value. Any other value belongs to someone else and
             // is kept.
-            if (dohValue is string mode && mode == "off")
+            if (dohValue is string mode && mode == Marks.OwnDohMode)
             {
                 Restore(key, "DnsOverHttpsMode", original?.DnsOverHttpsMode);
             }
@@ -421,7 +421,7 @@ public sealed class ProtectionEngine
         {
             // NumberStyles.None rejects signs and spaces, so names like "+9000" or " 9001" are not
             // treated as the project's. Numbers below 9000 are the user's own entries.
-            if (int.TryParse(name, NumberStyles.None, CultureInfo.InvariantCulture, out var index) && index >= 9000)
+            if (int.TryParse(name, NumberStyles.None, CultureInfo.InvariantCulture, out var index) && index >= Marks.PolicyIndexBase)
             {
                 _registry.DeleteValue(key, name);
             }

@@ -61,8 +61,8 @@ public sealed class MainViewModel : ObservableObject
         OpenLinkCommand = new RelayCommand(p => { if (p is Uri u) Launcher.Open(u); });
         DismissFeedbackCommand = new RelayCommand(() => LastOperation = null);
         VerifyCommand = new AsyncCommand(VerifyAsync, () => !IsBusy);
-        // The check runs against the currently loaded domain list, with a limit of 1000.
-        CheckCoverageCommand = new RelayCommand(() => CoverageResult = Coverage.Check(CoverageQuery, _protection.Domains, 1000));
+        // The check runs against the currently loaded domain list, with the browser policy limit.
+        CheckCoverageCommand = new RelayCommand(() => CoverageResult = Coverage.Check(CoverageQuery, _protection.Domains, ProtectionSnapshot.BrowserPolicyLimit));
     }
 
     public AsyncCommand VerifyCommand { get; }
@@ -396,7 +396,7 @@ public sealed class MainViewModel : ObservableObject
         Update(_data with
         {
             PreferredName = ProfileRules.NormalizeName(name),
-            IntroCompletedVersion = 1
+            IntroCompletedVersion = ProfileRules.IntroVersion
         });
         IsOnboarding = false;
         CurrentPage = Page.Home;
@@ -404,7 +404,7 @@ public sealed class MainViewModel : ObservableObject
 
     public void SkipOnboarding()
     {
-        Update(_data with { IntroCompletedVersion = 1 });
+        Update(_data with { IntroCompletedVersion = ProfileRules.IntroVersion });
         IsOnboarding = false;
     }
 

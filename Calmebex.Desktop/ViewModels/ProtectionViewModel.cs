@@ -192,7 +192,7 @@ public sealed class ProtectionViewModel : PageViewModel
     public string ListSummary => Main.Snapshot is { } snapshot && snapshot.ListDomainCount > 0
         ? $"{snapshot.ListDomainCount.ToString("N0", PtBr)} domínios na lista. " +
           $"O arquivo hosts e o proxy automático (PAC) usam a lista inteira; o PAC também cobre os subdomínios. " +
-          $"O bloqueio nativo dos navegadores aceita no máximo {1000.ToString("N0", PtBr)} entradas: " +
+          $"O bloqueio nativo dos navegadores aceita no máximo {ProtectionSnapshot.BrowserPolicyLimit.ToString("N0", PtBr)} entradas: " +
           $"entram os {snapshot.NativeBlocklistCapacity.ToString("N0", PtBr)} primeiros, com os autorizados pelo governo (SPA/MF) na frente."
         : "A lista de domínios não foi encontrada ao lado do aplicativo.";
 

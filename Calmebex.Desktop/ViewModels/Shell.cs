@@ -239,7 +239,7 @@ public sealed class OnboardingViewModel : PageViewModel
             var safe = value ?? string.Empty;
             // Names over 40 characters are rejected; the notification still fires so the bound
             // field reverts to the stored value.
-            if (ProfileRules.CountCharacters(safe) <= 40)
+            if (ProfileRules.CountCharacters(safe) <= ProfileRules.MaxNameLength)
             {
                 Set(ref _name, safe);
             }

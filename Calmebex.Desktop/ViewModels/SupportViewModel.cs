@@ -14,7 +14,7 @@ public sealed class SupportViewModel : PageViewModel
         // the same text again.
         CopyCvvCommand = new RelayCommand(() =>
         {
-            Main.Launcher.CopyText("188");
+            Main.Launcher.CopyText(Links.CvvPhone);
             CopyFeedback = "Número 188 copiado.";
         });
     }
