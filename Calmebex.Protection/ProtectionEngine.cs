@@ -122,14 +122,14 @@ public sealed class ProtectionEngine
             _hooks.RefreshInternetSettings();
             report.Steps.Add("Proxy automático do Windows configurado para o seu usuário.");
 
-            var withoutWw = SetBrowserPolicies(list.Domains, proxySettings, createdKeys);
+            var nativeEntries = SetBrowserPolicies(list.Domains, proxySettings, createdKeys);
             report.Steps.Add(
-                $"Políticas de Chrome, Edge, Brave e Firefox aplicadas: lista completa via PAC e {withoutWw} de {list.Domains.Count} domínios no bloqueio nativo (limite do navegador).");
+                $"Políticas de Chrome, Edge, Brave e Firefox aplicadas: lista completa via PAC e {nativeEntries} de {list.Domains.Count} domínios no bloqueio nativo (limite do navegador).");
 
             _hooks.FlushDnsCache();
             report.Steps.Add("Cache de DNS limpo.");
             // NativeBlocklistEntries is capped at 1000, while the PAC carries the whole list.
-            return report with { Succeeded = true, NativeBlocklistEntries = withoutWw };
+            return report with { Succeeded = true, NativeBlocklistEntries = nativeEntries };
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.Security.SecurityException)
         {

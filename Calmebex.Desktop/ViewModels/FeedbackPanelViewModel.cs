@@ -107,12 +107,12 @@ public sealed class FeedbackPanelViewModel : ObservableObject
         // Values are copied on the UI thread before Task.Run, so the background work never reads
         // bound properties.
         var hostname = Domain;
-        var kind = IsFalsePositive;
+        var falsePositive = IsFalsePositive;
         var reason = SelectedReason;
         try
         {
             // The client is created lazily on first use, on a thread-pool thread.
-            Ticket = await Task.Run(async () => await (_client ??= new()).SubmitAsync(hostname, kind, reason));
+            Ticket = await Task.Run(async () => await (_client ??= new()).SubmitAsync(hostname, falsePositive, reason));
             Message = "Solicitação registrada. A curadoria não modifica automaticamente a proteção.";
             // Consent is cleared after each successful send, so every new report needs fresh
             // consent.
@@ -129,12 +129,12 @@ public sealed class FeedbackPanelViewModel : ObservableObject
     {
         IsBusy = true;
         Message = null;
-        var kind = IsFalsePositive;
+        var falsePositive = IsFalsePositive;
         try
         {
             // Looks up only the last saved ticket of the current category. A null result is a
             // normal outcome, not an error.
-            Ticket = await Task.Run(async () => await (_client ??= new()).CheckLastAsync(kind));
+            Ticket = await Task.Run(async () => await (_client ??= new()).CheckLastAsync(falsePositive));
             Message = Ticket is null ? "Ainda não há solicitação salva nesta categoria." : "Andamento atualizado.";
         }
         catch (Exception ex) when (ex is IOException or System.Net.Http.HttpRequestException or InvalidDataException or InvalidOperationException or ArgumentException or System.Security.Cryptography.CryptographicException)

@@ -16,30 +16,30 @@ public sealed class ProgressViewModel : PageViewModel
     {
     }
 
-    private JourneyView J => Main.Journey;
+    private JourneyView Journey => Main.Journey;
 
     /// <summary>
     /// When the journey is inactive, Partial at the level still reads as incomplete rather than
     /// as no protection, so the two cases get distinct wording.
     /// </summary>
-    public string NowLabel => !J.Active ? (Main.Level == ProtectionLevel.Partial ? "Proteção incompleta agora" : "Proteção não está ativa agora") : "Proteção ativa agora";
+    public string NowLabel => !Journey.Active ? (Main.Level == ProtectionLevel.Partial ? "Proteção incompleta agora" : "Proteção não está ativa agora") : "Proteção ativa agora";
 
     /// <summary>
     /// Zero completed days gets its own headline, so the first day never reads as "0 dias"; exactly
     /// one day takes the singular "completo".
     /// </summary>
-    public string Headline => J.Active
-        ? (J.CompletedDays == 0 ? "Primeiro dia de proteção em andamento" : Days(J.CompletedDays) + " " + (J.CompletedDays == 1 ? "completo" : "completos") + " de proteção contínua")
+    public string Headline => Journey.Active
+        ? (Journey.CompletedDays == 0 ? "Primeiro dia de proteção em andamento" : Days(Journey.CompletedDays) + " " + (Journey.CompletedDays == 1 ? "completo" : "completos") + " de proteção contínua")
         : "Seu caminho pode recomeçar hoje";
 
     /// <summary>
     /// Shown only during an active first day, explaining why no milestone is reached yet.
     /// </summary>
-    public string? FirstDayNote => J.Active && J.CompletedDays == 0
+    public string? FirstDayNote => Journey.Active && Journey.CompletedDays == 0
         ? "O primeiro marco é alcançado após 24 horas de proteção ativa."
         : null;
 
-    public string Longest => "Maior período registrado: " + Days(J.LongestDays) + " " + (J.LongestDays == 1 ? "completo" : "completos");
+    public string Longest => "Maior período registrado: " + Days(Journey.LongestDays) + " " + (Journey.LongestDays == 1 ? "completo" : "completos");
 
     /// <summary>
     /// Stored as an instant and shown as a local date; absent until protection has been observed
@@ -73,7 +73,7 @@ public sealed class ProgressViewModel : PageViewModel
     public IReadOnlyList<MilestoneRow> Milestones =>
         JourneyView.Milestones.Select(day =>
         {
-            var state = J.MilestoneStatus(day);
+            var state = Journey.MilestoneStatus(day);
             var label = Days(day);
             string text = state switch
             {
