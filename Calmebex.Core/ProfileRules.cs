@@ -28,7 +28,7 @@ public static class ProfileRules
             return string.Empty;
         }
 
-        var collapsed = new System.Text.StringBuilder(value.Length);
+        var collapsed = new StringBuilder(value.Length);
         var pendingSpace = false;
         // Runes are walked instead of chars so surrogate pairs are never split, here or at the
         // length cap.
@@ -63,7 +63,7 @@ public static class ProfileRules
 
         // Trimming removes the single leading or trailing space that collapsing can leave.
         var trimmed = collapsed.ToString().Trim();
-        var bounded = new System.Text.StringBuilder();
+        var bounded = new StringBuilder();
         var kept = 0;
         foreach (var rune in trimmed.EnumerateRunes())
         {

@@ -9,7 +9,7 @@ public static partial class TextFiles
     /// <summary>
     /// Registers the code-page provider so SystemAnsi can resolve legacy ANSI code pages on .NET.
     /// </summary>
-    static TextFiles() => Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+    static TextFiles() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
     [System.Runtime.InteropServices.DllImport("kernel32.dll")] private static extern uint GetACP();
 
     public static (string[] Lines, TextFormat Format) Read(string path)

@@ -367,7 +367,7 @@ public sealed class MainViewModel : ObservableObject
             }
             catch (Exception exception) when (
                 exception is IOException or InvalidOperationException or UnauthorizedAccessException
-                    or System.ComponentModel.Win32Exception)
+                    or Win32Exception)
             {
                 LastOperation = new OperationFeedback(
                     Positive: false,

@@ -21,7 +21,7 @@ public sealed record OperationFeedback(
     /// </summary>
     public static OperationFeedback From(BrokerAction action, ProtectionOperationResult result)
     {
-        System.ArgumentNullException.ThrowIfNull(result);
+        ArgumentNullException.ThrowIfNull(result);
 
         var steps = new List<string>();
         // Report may be null, for example on failures; the step list then stays empty but the
@@ -212,7 +212,7 @@ public sealed class OnboardingViewModel : PageViewModel
         {
             // Clamping keeps Index a valid position in Slides, so Slide never indexes out of
             // range; the refresh runs only when the value actually changed.
-            if (Set(ref _index, System.Math.Clamp(value, 0, Slides.Count - 1)))
+            if (Set(ref _index, Math.Clamp(value, 0, Slides.Count - 1)))
             {
                 RefreshAll();
             }

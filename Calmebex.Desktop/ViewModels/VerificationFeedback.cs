@@ -22,8 +22,8 @@ public static class VerificationFeedback
         EffectiveState state,
         IReadOnlyList<RunningBrowser> openedBefore)
     {
-        System.ArgumentNullException.ThrowIfNull(result);
-        System.ArgumentNullException.ThrowIfNull(openedBefore);
+        ArgumentNullException.ThrowIfNull(result);
+        ArgumentNullException.ThrowIfNull(openedBefore);
 
         var details = new List<string>();
         foreach (BrowserVerification browser in result.Browsers)
