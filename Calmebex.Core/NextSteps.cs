@@ -11,7 +11,7 @@ public static class NextSteps
         // step with the test of the block, whatever level the journey holds.
         if (effective is EffectiveState.AppliedUnverified or EffectiveState.NotBlocking)
         {
-            return Calmebex.Core.NextStep.VerifyBlocking;
+            return NextStep.VerifyBlocking;
         }
 
         return journey.NextStep;
